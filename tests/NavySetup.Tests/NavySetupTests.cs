@@ -19,7 +19,7 @@ public class NavySetupTests : IDisposable {
 
     public void Dispose() { Directory.Delete(Dir, true); }
 
-    string File(string relative) { return Path.Combine(Dir, relative); }
+    string Installed(string relative) { return Path.Combine(Dir, relative); }
 
     void Install() {
         string error;
@@ -29,17 +29,17 @@ public class NavySetupTests : IDisposable {
     [Fact]
     public void InstallWritesPackageManifestAndSetup() {
         Install();
-        string script = System.IO.File.ReadAllText(File("Scripts/Navy.jsx"));
+        string script = File.ReadAllText(Installed("Scripts/Navy.jsx"));
         Assert.Contains(Path.Combine(Dir, "Plug-ins").Replace('\\', '/'), script);
         Assert.DoesNotContain("__NAVY_PLUGIN_ROOT__", script);
-        string[] manifest = System.IO.File.ReadAllLines(File("Navy/installed-files.tsv"));
+        string[] manifest = File.ReadAllLines(Installed("Navy/installed-files.tsv"));
         Assert.Equal(2, manifest.Length);
         foreach (string line in manifest) {
             string[] parts = line.Split('\t');
-            Assert.Equal(Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(File(parts[0])))), parts[1]);
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Installed(parts[0])))), parts[1]);
         }
-        Assert.True(System.IO.File.Exists(File("Navy/NavyConsole.exe")));
-        Assert.True(System.IO.File.Exists(File("Navy/Navy Setup.exe")));
+        Assert.True(File.Exists(Installed("Navy/NavyConsole.exe")));
+        Assert.True(File.Exists(Installed("Navy/Navy Setup.exe")));
     }
 
     [Fact]
@@ -47,7 +47,7 @@ public class NavySetupTests : IDisposable {
         Install();
         string error;
         Assert.Equal(0, Run("--verify", out error));
-        System.IO.File.AppendAllText(File("Navy/NavyConsole.exe"), "x");
+        File.AppendAllText(Installed("Navy/NavyConsole.exe"), "x");
         Assert.Equal(1, Run("--verify", out error));
         Assert.Contains("Navy/NavyConsole.exe", error);
     }
@@ -55,32 +55,32 @@ public class NavySetupTests : IDisposable {
     [Fact]
     public void RepairBacksUpChangedFileAndRestoresPackage() {
         Install();
-        byte[] package = System.IO.File.ReadAllBytes(File("Scripts/Navy.jsx"));
-        System.IO.File.WriteAllText(File("Scripts/Navy.jsx"), "changed");
+        byte[] package = File.ReadAllBytes(Installed("Scripts/Navy.jsx"));
+        File.WriteAllText(Installed("Scripts/Navy.jsx"), "changed");
         Install();
-        Assert.Equal(package, System.IO.File.ReadAllBytes(File("Scripts/Navy.jsx")));
-        string stamp = Assert.Single(Directory.GetDirectories(File("Navy/Backups")));
-        Assert.Equal("changed", System.IO.File.ReadAllText(Path.Combine(stamp, "Scripts", "Navy.jsx")));
+        Assert.Equal(package, File.ReadAllBytes(Installed("Scripts/Navy.jsx")));
+        string stamp = Assert.Single(Directory.GetDirectories(Installed("Navy/Backups")));
+        Assert.Equal("changed", File.ReadAllText(Path.Combine(stamp, "Scripts", "Navy.jsx")));
     }
 
     [Fact]
     public void UninstallRemovesUnchangedFilesAndKeepsChanged() {
         Install();
-        System.IO.File.WriteAllText(File("Scripts/Navy.jsx"), "changed");
+        File.WriteAllText(Installed("Scripts/Navy.jsx"), "changed");
         string error;
         Assert.Equal(0, Run("--uninstall", out error));
-        Assert.False(System.IO.File.Exists(File("Navy/NavyConsole.exe")));
-        Assert.False(System.IO.File.Exists(File("Navy/installed-files.tsv")));
-        Assert.Equal("changed", System.IO.File.ReadAllText(File("Scripts/Navy.jsx")));
+        Assert.False(File.Exists(Installed("Navy/NavyConsole.exe")));
+        Assert.False(File.Exists(Installed("Navy/installed-files.tsv")));
+        Assert.Equal("changed", File.ReadAllText(Installed("Scripts/Navy.jsx")));
     }
 
     [Fact]
     public void FailedInstallRemovesWrittenFiles() {
-        Directory.CreateDirectory(File("Navy/installed-files.tsv"));
+        Directory.CreateDirectory(Installed("Navy/installed-files.tsv"));
         string error;
         Assert.Equal(1, Run("", out error));
         Assert.NotEmpty(error.Trim());
-        Assert.False(System.IO.File.Exists(File("Scripts/Navy.jsx")));
-        Assert.False(System.IO.File.Exists(File("Navy/NavyConsole.exe")));
+        Assert.False(File.Exists(Installed("Scripts/Navy.jsx")));
+        Assert.False(File.Exists(Installed("Navy/NavyConsole.exe")));
     }
 }
